@@ -2,8 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Web;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -12,6 +14,26 @@ using Microsoft.FSharp.Core;
 [CompilationMapping(SourceConstructFlags.Module)]
 public static partial class JsonTypes
 {
+  /// <summary>
+  /// Writes a [DataContract] value as JSON text, UTF-8 on the wire, under its DataMember names.
+  /// </summary>
+  public static string json<T>(T obj)
+  {
+    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof (T));
+    using (MemoryStream memoryStream = new MemoryStream())
+    {
+      serializer.WriteObject((Stream) memoryStream, (object) obj);
+      return Encoding.UTF8.GetString(memoryStream.ToArray());
+    }
+  }
+
+  public static T unjson<T>(string str)
+  {
+    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof (T));
+    using (MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(str)))
+      return (T) serializer.ReadObject((Stream) memoryStream);
+  }
+
   /// <summary>
   /// This is an immutable command with structural equality, hashing and ordering over action and
   /// command. Every overload must agree on which fields count, or sets and dictionaries keyed on

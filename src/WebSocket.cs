@@ -11,6 +11,11 @@ using System.Threading;
 public static partial class WebSocket
 {
     /// <summary>
+    /// The challenge of the 202 reply to "auth", made once when the program starts.
+    /// </summary>
+    public static readonly string AuthStr = Guid.NewGuid().ToString("N");
+
+    /// <summary>
     /// Holds received frames in arrival order until a frame with Fin set closes a fragmented
     /// message.
     /// </summary>
@@ -126,11 +131,11 @@ public static partial class WebSocket
 
         /// <summary>
         /// "list" and "auth" are answered directly. Every other command is parsed as a comment
-        /// first, so a malformed cs throws before any event fires.
+        /// first, so a malformed command throws before any event fires.
         /// </summary>
         internal void ProcessCommand(JsonTypes.LunaCommand lcmd)
         {
-            switch (lcmd.cr.ToLower())
+            switch (lcmd.action.ToLower())
             {
                 case "list":
                     Common.Log(Common.LogLevel.Message, "请求在线数");
@@ -143,8 +148,8 @@ public static partial class WebSocket
                     SendFrame(new JsonTypes.LunaReply("202", WebSocket.AuthStr));
                     break;
                 default:
-                    var target = lcmd.cr.ToLower();
-                    var cmt = JsonTypes.LunaComment.FromJsonStr(lcmd.cs);
+                    var target = lcmd.action.ToLower();
+                    var cmt = JsonTypes.LunaComment.FromJsonStr(lcmd.command);
 
                     switch (target)
                     {
