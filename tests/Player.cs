@@ -15,9 +15,26 @@ public sealed class ProgramFixture
     {
         string[] account = { ConfigurationManager.AppSettings["Username"], ConfigurationManager.AppSettings["Password"] };
         new Thread(() => StubSite.Main(account)) { IsBackground = true }.Start();
-        Thread.Sleep(500);
+        WaitFor(80);
         new Thread(() => Program.Main(new string[0])) { IsBackground = true }.Start();
-        Thread.Sleep(1500);
+        WaitFor(443);
+        WaitFor(843);
+    }
+
+    static void WaitFor(int port)
+    {
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+                return;
+            }
+            catch (SocketException) when (i < 100)
+            {
+                Thread.Sleep(100);
+            }
+        }
     }
 }
 
