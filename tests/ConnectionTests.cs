@@ -6,8 +6,6 @@ using Xunit;
 [Collection("program")]
 public class ConnectionTests
 {
-    internal static readonly string Comment = new JsonTypes.LunaComment("0", 16777215, "弹幕 a&b=c", 25, "u1", "1", 1.5, 1700000000).ToString();
-
     [Fact]
     public void HandshakeAnswersTheKeyAndListGetsTheFixedCount()
     {
@@ -40,9 +38,9 @@ public class ConnectionTests
     {
         using (Player player = new Player())
         {
-            player.Send("report", Comment);
+            player.Send("report", Player.Comment("弹幕"));
             Assert.Equal(new JsonTypes.LunaReply("200", "ok"), player.Reply());
-            player.Send("lock", Comment);
+            player.Send("lock", Player.Comment("弹幕"));
             Assert.Equal(new JsonTypes.LunaReply("200", "ok"), player.Reply());
             player.Send(Common.WebSocketOpcode.BINARY_FRAME, new byte[] { 1, 2 });
             Assert.Equal(new JsonTypes.LunaReply("200", "ok"), player.Reply());

@@ -43,7 +43,7 @@ public class FrameTests
     [InlineData(70000)]
     public void LongCommandsAreReadInTheirLengthForm(int length)
     {
-        string comment = new JsonTypes.LunaComment("0", 1, new string('长', length / 3), 25, "u1", "1", 0.0, 0).ToString();
+        string comment = Player.Comment(new string('长', length / 3));
         using (Player player = new Player())
         {
             player.Send("report", comment);

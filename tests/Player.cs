@@ -61,6 +61,14 @@ public sealed class Player : IDisposable
         Handshake = Program.ReadUntil(Stream, "\r\n\r\n");
     }
 
+    /// <summary>
+    /// A comment's JSON, as the player sends it in a command.
+    /// </summary>
+    public static string Comment(string text)
+    {
+        return new JsonTypes.LunaComment("0", 16777215, text, 25, "u1", "1", 1.5, 1700000000).ToString();
+    }
+
     public void Write(byte[] bytes)
     {
         Stream.Write(bytes, 0, bytes.Length);

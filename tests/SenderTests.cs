@@ -9,11 +9,6 @@ using Xunit;
 [Collection("program")]
 public class SenderTests
 {
-    static string Comment(string text)
-    {
-        return new JsonTypes.LunaComment("0", 16777215, text, 25, "u1", "1", 1.5, 1700000000).ToString();
-    }
-
     /// <summary>
     /// Waits for the stand-in site to hold exactly these comments in the pool.
     /// </summary>
@@ -37,8 +32,8 @@ public class SenderTests
     [Fact]
     public void PostsArriveInOrderAndDeleteRemovesThem()
     {
-        string first = Comment("弹幕 a&b=c+d");
-        string second = Comment("second");
+        string first = Player.Comment("弹幕 a&b=c+d");
+        string second = Player.Comment("second");
         using (Player player = new Player("post%20pool"))
         {
             player.Send("post", first);
@@ -57,11 +52,11 @@ public class SenderTests
     {
         using (Player player = new Player("refused"))
         {
-            player.Send("delete", Comment("never posted"));
-            player.Send("post", Comment("after"));
+            player.Send("delete", Player.Comment("never posted"));
+            player.Send("post", Player.Comment("after"));
             Assert.Equal("200", player.Reply().status);
             Assert.Equal("200", player.Reply().status);
-            AssertSiteHolds("refused", Comment("after"));
+            AssertSiteHolds("refused", Player.Comment("after"));
         }
     }
 
