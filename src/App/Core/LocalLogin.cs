@@ -54,10 +54,13 @@ namespace App.Core
             loginReq.ContentLength = urlEncodedStr.LongLength;
             var reqStream = loginReq.GetRequestStream();
             reqStream.Write(urlEncodedStr, 0, urlEncodedStr.Length);
+            reqStream.Close();
             var loginResp = (HttpWebResponse)loginReq.GetResponse();
+            var loginStatus = (int)loginResp.StatusCode;
+            loginResp.Close();
             // Any other status, a 200 included, counts as a failed login and raises, so no cookies
             // are published.
-            if ((int)loginResp.StatusCode != 302)
+            if (loginStatus != 302)
             {
                 Common.Log(Common.LogLevel.Error, "本地登录失败");
                 Operators.FailWith<Unit>("");
