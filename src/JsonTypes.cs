@@ -22,7 +22,7 @@ public static partial class JsonTypes
     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof (T));
     using (MemoryStream memoryStream = new MemoryStream())
     {
-      serializer.WriteObject((Stream) memoryStream, (object) obj);
+      serializer.WriteObject(memoryStream, obj);
       return Encoding.UTF8.GetString(memoryStream.ToArray());
     }
   }
@@ -31,7 +31,7 @@ public static partial class JsonTypes
   {
     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof (T));
     using (MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(str)))
-      return (T) serializer.ReadObject((Stream) memoryStream);
+      return (T) serializer.ReadObject(memoryStream);
   }
 
   /// <summary>
@@ -88,7 +88,7 @@ public static partial class JsonTypes
 
     public int CompareTo(JsonTypes.LunaCommand obj)
     {
-      if ((JsonTypes.LunaCommand) this != null)
+      if (this != null)
       {
         if (obj != null)
         {
@@ -123,11 +123,10 @@ public static partial class JsonTypes
     {
       // comp is never used for this type, so every comparer gives the same order as the typed
       // CompareTo.
-      JsonTypes.LunaCommand obj1 = (JsonTypes.LunaCommand) obj;
-      JsonTypes.LunaCommand lunaCommand = obj1;
-      if ((JsonTypes.LunaCommand) this != null)
+      JsonTypes.LunaCommand lunaCommand = (JsonTypes.LunaCommand) obj;
+      if (this != null)
       {
-        if ((JsonTypes.LunaCommand) obj != null)
+        if (lunaCommand != null)
         {
           int num = string.CompareOrdinal(this.actionValue, lunaCommand.actionValue);
           if (num < 0 || num > 0)
@@ -139,7 +138,7 @@ public static partial class JsonTypes
       }
       else
       {
-        if ((JsonTypes.LunaCommand) obj != null)
+        if (lunaCommand != null)
           return -1;
         else
           return 0;
@@ -148,17 +147,15 @@ public static partial class JsonTypes
 
     public int GetHashCode(IEqualityComparer comp)
     {
-      if ((JsonTypes.LunaCommand) this != null)
+      if (this != null)
       {
         int num1 = 0;
-        string s1 = this.commandValue;
-        int num2 = s1 == null ? 0 : s1.GetHashCode();
+        int num2 = this.commandValue == null ? 0 : this.commandValue.GetHashCode();
         // Each step computes C + (fieldHash + (acc << 6) + (acc >> 2)) with C = -1640531527. This
         // relies on unchecked int wraparound, and a checked build would throw here. Starting from
         // acc = 0, a field hash of 5 gives -1640531522.
         int num3 = -1640531527 + (num2 + ((num1 << 6) + (num1 >> 2)));
-        string s2 = this.actionValue;
-        int num4 = s2 == null ? 0 : s2.GetHashCode();
+        int num4 = this.actionValue == null ? 0 : this.actionValue.GetHashCode();
         // action is folded in last, so the two fields are not interchangeable in the hash, and a
         // null string contributes 0. comp is never consulted, so string hashes stay ordinal and
         // agree with string.Equals.
@@ -175,15 +172,14 @@ public static partial class JsonTypes
 
     public bool Equals(object obj, IEqualityComparer comp)
     {
-      if ((JsonTypes.LunaCommand) this != null)
+      if (this != null)
       {
         JsonTypes.LunaCommand lunaCommand = obj as JsonTypes.LunaCommand;
         if (lunaCommand != null)
         {
-          JsonTypes.LunaCommand lunaCommand1 = lunaCommand;
-          if (string.Equals(this.actionValue, lunaCommand1.actionValue))
+          if (string.Equals(this.actionValue, lunaCommand.actionValue))
           {
-            return string.Equals(this.commandValue, lunaCommand1.commandValue);
+            return string.Equals(this.commandValue, lunaCommand.commandValue);
           }
           else
             return false;
@@ -192,7 +188,7 @@ public static partial class JsonTypes
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
 
     /// <summary>
@@ -215,7 +211,7 @@ public static partial class JsonTypes
 
     public bool Equals(JsonTypes.LunaCommand obj)
     {
-      if ((JsonTypes.LunaCommand) this != null)
+      if (this != null)
       {
         if (obj != null)
         {
@@ -228,7 +224,7 @@ public static partial class JsonTypes
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
 
     public override sealed bool Equals(object obj)
@@ -370,7 +366,7 @@ public static partial class JsonTypes
 
     public int CompareTo(JsonTypes.LunaComment obj)
     {
-      if ((JsonTypes.LunaComment) this != null)
+      if (this != null)
       {
         if (obj != null)
         {
@@ -423,11 +419,10 @@ public static partial class JsonTypes
 
     public int CompareTo(object obj, IComparer comp)
     {
-      JsonTypes.LunaComment obj1 = (JsonTypes.LunaComment) obj;
-      JsonTypes.LunaComment lunaComment = obj1;
-      if ((JsonTypes.LunaComment) this != null)
+      JsonTypes.LunaComment lunaComment = (JsonTypes.LunaComment) obj;
+      if (this != null)
       {
-        if ((JsonTypes.LunaComment) obj != null)
+        if (lunaComment != null)
         {
           int num1 = string.CompareOrdinal(this.islockValue, lunaComment.islockValue);
           if (num1 < 0 || num1 > 0)
@@ -461,7 +456,7 @@ public static partial class JsonTypes
       }
       else
       {
-        if ((JsonTypes.LunaComment) obj != null)
+        if (lunaComment != null)
           return -1;
         else
           return 0;
@@ -470,7 +465,7 @@ public static partial class JsonTypes
 
     public int GetHashCode(IEqualityComparer comp)
     {
-      if ((JsonTypes.LunaComment) this != null)
+      if (this != null)
       {
         int num1 = 0;
         // Fields are folded from timestamp back to islock, the reverse of declaration order. Int
@@ -478,19 +473,15 @@ public static partial class JsonTypes
         int num2 = -1640531527 + (this.timestampValue + ((num1 << 6) + (num1 >> 2)));
         // Only the double is hashed through comp; the strings always use their own GetHashCode.
         int num3 = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<double>(comp, this.stimeValue) + ((num2 << 6) + (num2 >> 2)));
-        string s1 = this.modeValue;
-        int num4 = s1 == null ? 0 : s1.GetHashCode();
+        int num4 = this.modeValue == null ? 0 : this.modeValue.GetHashCode();
         int num5 = -1640531527 + (num4 + ((num3 << 6) + (num3 >> 2)));
-        string s2 = this.userValue;
-        int num6 = s2 == null ? 0 : s2.GetHashCode();
+        int num6 = this.userValue == null ? 0 : this.userValue.GetHashCode();
         int num7 = -1640531527 + (num6 + ((num5 << 6) + (num5 >> 2)));
         int num8 = -1640531527 + (this.sizeValue + ((num7 << 6) + (num7 >> 2)));
-        string s3 = this.textValue;
-        int num9 = s3 == null ? 0 : s3.GetHashCode();
+        int num9 = this.textValue == null ? 0 : this.textValue.GetHashCode();
         int num10 = -1640531527 + (num9 + ((num8 << 6) + (num8 >> 2)));
         int num11 = -1640531527 + (this.colorValue + ((num10 << 6) + (num10 >> 2)));
-        string s4 = this.islockValue;
-        int num12 = s4 == null ? 0 : s4.GetHashCode();
+        int num12 = this.islockValue == null ? 0 : this.islockValue.GetHashCode();
         return -1640531527 + (num12 + ((num11 << 6) + (num11 >> 2)));
       }
       else
@@ -510,29 +501,28 @@ public static partial class JsonTypes
     /// </summary>
     public bool Equals(object obj, IEqualityComparer comp)
     {
-      if ((JsonTypes.LunaComment) this != null)
+      if (this != null)
       {
         JsonTypes.LunaComment lunaComment = obj as JsonTypes.LunaComment;
         if (lunaComment != null)
         {
-          JsonTypes.LunaComment lunaComment1 = lunaComment;
-          if (string.Equals(this.islockValue, lunaComment1.islockValue))
+          if (string.Equals(this.islockValue, lunaComment.islockValue))
           {
-            if (this.colorValue == lunaComment1.colorValue)
+            if (this.colorValue == lunaComment.colorValue)
             {
-              if (string.Equals(this.textValue, lunaComment1.textValue))
+              if (string.Equals(this.textValue, lunaComment.textValue))
               {
-                if (this.sizeValue == lunaComment1.sizeValue)
+                if (this.sizeValue == lunaComment.sizeValue)
                 {
-                  if (string.Equals(this.userValue, lunaComment1.userValue))
+                  if (string.Equals(this.userValue, lunaComment.userValue))
                   {
-                    if (string.Equals(this.modeValue, lunaComment1.modeValue))
+                    if (string.Equals(this.modeValue, lunaComment.modeValue))
                     {
                       // Plain == is used here, so a NaN stime never equals anything, not even
                       // another NaN.
-                      if (this.stimeValue == lunaComment1.stimeValue)
+                      if (this.stimeValue == lunaComment.stimeValue)
                       {
-                        return this.timestampValue == lunaComment1.timestampValue;
+                        return this.timestampValue == lunaComment.timestampValue;
                       }
                       else
                         return false;
@@ -559,7 +549,7 @@ public static partial class JsonTypes
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
 
     public static JsonTypes.LunaComment FromJsonStr(string str)
@@ -574,7 +564,7 @@ public static partial class JsonTypes
 
     public bool Equals(JsonTypes.LunaComment obj)
     {
-      if ((JsonTypes.LunaComment) this != null)
+      if (this != null)
       {
         if (obj != null)
         {
@@ -591,21 +581,10 @@ public static partial class JsonTypes
                     if (string.Equals(this.modeValue, obj.modeValue))
                     {
                       double a = this.stimeValue;
-                      double cp = obj.stimeValue;
-                      bool c;
-                      // a != a holds only for NaN, so c is true exactly when both stime values are
-                      // NaN. Two NaN values count as equal in this overload, while Equals(object,
+                      double b = obj.stimeValue;
+                      // Two NaN values count as equal in this overload, while Equals(object,
                       // IEqualityComparer) uses plain == and treats them as unequal.
-                      if (a != a)
-                        c = !(cp == cp);
-                      else
-                        c = false;
-                      bool flag;
-                      if (c)
-                        flag = true;
-                      else
-                        flag = a == cp;
-                      if (flag)
+                      if ((double.IsNaN(a) && double.IsNaN(b)) || a == b)
                         return this.timestampValue == obj.timestampValue;
                       else
                         return false;
@@ -632,7 +611,7 @@ public static partial class JsonTypes
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
 
     public override sealed bool Equals(object obj)
@@ -686,7 +665,7 @@ public static partial class JsonTypes
 
     public int CompareTo(JsonTypes.LunaReply obj)
     {
-      if ((JsonTypes.LunaReply) this != null)
+      if (this != null)
       {
         if (obj != null)
         {
@@ -714,11 +693,10 @@ public static partial class JsonTypes
 
     public int CompareTo(object obj, IComparer comp)
     {
-      JsonTypes.LunaReply obj1 = (JsonTypes.LunaReply) obj;
-      JsonTypes.LunaReply lunaReply = obj1;
-      if ((JsonTypes.LunaReply) this != null)
+      JsonTypes.LunaReply lunaReply = (JsonTypes.LunaReply) obj;
+      if (this != null)
       {
-        if ((JsonTypes.LunaReply) obj != null)
+        if (lunaReply != null)
         {
           int num = string.CompareOrdinal(this.statusValue, lunaReply.statusValue);
           if (num < 0 || num > 0)
@@ -730,7 +708,7 @@ public static partial class JsonTypes
       }
       else
       {
-        if ((JsonTypes.LunaReply) obj != null)
+        if (lunaReply != null)
           return -1;
         else
           return 0;
@@ -739,14 +717,12 @@ public static partial class JsonTypes
 
     public int GetHashCode(IEqualityComparer comp)
     {
-      if ((JsonTypes.LunaReply) this != null)
+      if (this != null)
       {
         int num1 = 0;
-        string s1 = this.msgValue;
-        int num2 = s1 == null ? 0 : s1.GetHashCode();
+        int num2 = this.msgValue == null ? 0 : this.msgValue.GetHashCode();
         int num3 = -1640531527 + (num2 + ((num1 << 6) + (num1 >> 2)));
-        string s2 = this.statusValue;
-        int num4 = s2 == null ? 0 : s2.GetHashCode();
+        int num4 = this.statusValue == null ? 0 : this.statusValue.GetHashCode();
         return -1640531527 + (num4 + ((num3 << 6) + (num3 >> 2)));
       }
       else
@@ -760,15 +736,14 @@ public static partial class JsonTypes
 
     public bool Equals(object obj, IEqualityComparer comp)
     {
-      if ((JsonTypes.LunaReply) this != null)
+      if (this != null)
       {
         JsonTypes.LunaReply lunaReply = obj as JsonTypes.LunaReply;
         if (lunaReply != null)
         {
-          JsonTypes.LunaReply lunaReply1 = lunaReply;
-          if (string.Equals(this.statusValue, lunaReply1.statusValue))
+          if (string.Equals(this.statusValue, lunaReply.statusValue))
           {
-            return string.Equals(this.msgValue, lunaReply1.msgValue);
+            return string.Equals(this.msgValue, lunaReply.msgValue);
           }
           else
             return false;
@@ -777,7 +752,7 @@ public static partial class JsonTypes
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
 
     public static JsonTypes.LunaReply FromJsonStr(string str)
@@ -792,7 +767,7 @@ public static partial class JsonTypes
 
     public bool Equals(JsonTypes.LunaReply obj)
     {
-      if ((JsonTypes.LunaReply) this != null)
+      if (this != null)
       {
         if (obj != null)
         {
@@ -805,7 +780,7 @@ public static partial class JsonTypes
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
 
     public override sealed bool Equals(object obj)
