@@ -142,7 +142,7 @@ public static class DMF_Local
         Common.Log(Common.LogLevel.Message, "弹幕已加入发送队列，弹幕池：" + handler.PoolId);
     }
 
-    public static void CmtReportHandler(WebSocket.WebSocketHandler handler, JsonTypes.LunaComment cmt)
+    public static void CmtDeleteHandler(WebSocket.WebSocketHandler handler, JsonTypes.LunaComment cmt)
     {
         DMF_Local.SendQueue.queue.Enqueue(new DMF_Local.QueueItem(true, handler.PoolId, cmt));
         Common.Log(Common.LogLevel.Message, "弹幕删除已加入发送队列，弹幕池：" + handler.PoolId);

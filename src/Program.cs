@@ -42,7 +42,7 @@ public static partial class Program
             new CmtPostSubscriber());
         CommonExtensions.AddToObservable(
             (IObservable<Tuple<WebSocketHandler, LunaComment>>)WebSocketHandler.CmtDeleteEvent,
-            new CmtReportSubscriber());
+            new CmtDeleteSubscriber());
 
         DMF_Local.Sender.init();
 
@@ -224,15 +224,15 @@ public static partial class Program
         }
     }
 
-    internal class CmtReportSubscriber : FSharpFunc<Tuple<WebSocketHandler, LunaComment>, Unit>
+    internal class CmtDeleteSubscriber : FSharpFunc<Tuple<WebSocketHandler, LunaComment>, Unit>
     {
-        internal CmtReportSubscriber()
+        internal CmtDeleteSubscriber()
         {
         }
 
         public override Unit Invoke(Tuple<WebSocketHandler, LunaComment> tupledArg)
         {
-            DMF_Local.CmtReportHandler(tupledArg.Item1, tupledArg.Item2);
+            DMF_Local.CmtDeleteHandler(tupledArg.Item1, tupledArg.Item2);
             return null;
         }
     }
