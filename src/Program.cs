@@ -38,10 +38,10 @@ public static partial class Program
         // Subscribers are attached before any listener starts, so comments from the first client
         // are already handled.
         CommonExtensions.AddToObservable(
-            (IObservable<Tuple<WebSocketHandler, LunaComment>>)WebSocketHandler.CmtPostEvent,
+            WebSocketHandler.CmtPostEvent,
             new CmtPostSubscriber());
         CommonExtensions.AddToObservable(
-            (IObservable<Tuple<WebSocketHandler, LunaComment>>)WebSocketHandler.CmtDeleteEvent,
+            WebSocketHandler.CmtDeleteEvent,
             new CmtDeleteSubscriber());
 
         DMF_Local.Sender.init();
