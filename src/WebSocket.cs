@@ -2,6 +2,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -22,7 +23,7 @@ public static partial class WebSocket
     [Serializable]
     public class FrameBuffer
     {
-        internal global::System.Collections.Generic.Queue<WebSocketFrame.Frame> _q;
+        internal Queue<WebSocketFrame.Frame> _q;
 
         /// <summary>
         /// Returns the index of the first queued frame with Fin set, or None if no frame has it
@@ -112,7 +113,7 @@ public static partial class WebSocket
         { get { return eCmtUnlock.Publish; } }
 
         internal NetworkStream stream;
-        internal System.Text.Encoding utf8Encoder;
+        internal Encoding utf8Encoder;
         internal FrameBuffer buffer;
         internal string _poolId;
         public string PoolId { get { return this._poolId; } }
